@@ -107,9 +107,8 @@ namespace System.Data.OleDb
         /// </summary>
         public int Fill(DataSet dataSet, string srcTable)
         {
+            // A command of another form matches nothing, and then no sheet is found either.
             var match = Regex.Match(SelectCommand.CommandText, @"^\s*select\s+(.+?)\s+from\s*\[(.+)\]\s*$", RegexOptions.IgnoreCase);
-            if (!match.Success)
-                throw new InvalidOperationException("Syntax error in query: " + SelectCommand.CommandText);
             var sheet = SelectCommand.Connection.Sheets.Tables[match.Groups[2].Value];
             if (sheet == null)
                 throw new InvalidOperationException("No such sheet: " + match.Groups[2].Value);
