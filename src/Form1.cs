@@ -48,8 +48,8 @@ namespace WindowsFormsApplication
 
         /// <summary>
         /// Each row is one column of a table named in the first cell. Rows with the same name build
-        /// one table, and a row with a blank first cell closes it. If dt is null, the output box is
-        /// cleared.
+        /// one table, and a row with a blank first cell or another name closes it. If dt is null, the
+        /// output box is cleared.
         /// </summary>
         private void btnRun_Click(object sender, EventArgs e)
         {
@@ -80,7 +80,7 @@ namespace WindowsFormsApplication
                     {
                         continue;
                     }
-                    else if (tabrow == "")
+                    else if (tabrow == "" || (tabname != "" && tabrow != tabname))
                     {
                         //结尾处理
                         sbSql.Append(string.Format("  CONSTRAINT {0}_pkey PRIMARY KEY({1})\n", tabhead, columnPri));
@@ -93,8 +93,10 @@ namespace WindowsFormsApplication
                         sbComment = new StringBuilder();
                         sbIndex = new StringBuilder();
                         // Clearing both names lets the next named row open a new CREATE TABLE,
-                        // even if it repeats the old name.
-                        tabhead = tabname = "";
+                        // even if it repeats the old name. The next table starts with no PK column.
+                        tabhead = tabname = columnPri = "";
+                        // A row with another name is read again to open its table.
+                        if (tabrow != "") i--;
                         continue;
                     }
 
@@ -165,7 +167,7 @@ namespace WindowsFormsApplication
                     {
                         if (columnDef != "")
                         {
-                            sbSql.Append(" DEFAULT '" + columnDef + "'");
+                            sbSql.Append(" DEFAULT '" + columnDef.Replace("'", "''") + "'");
                         }
                         else
                         {
@@ -233,14 +235,14 @@ namespace WindowsFormsApplication
                     {
                         if (columnDef != "")
                         {
-                            sbSql.Append(" DEFAULT '" + columnDef + "'");
+                            sbSql.Append(" DEFAULT '" + columnDef.Replace("'", "''") + "'");
                         }
                     }
                     else if (columnType.ToUpper() == "SERIAL" || columnType.ToUpper() == "BIGSERIAL")
                     {
                         if (columnDef != "")
                         {
-                            sbSql.Append(" DEFAULT '" + columnDef + "'");
+                            sbSql.Append(" DEFAULT '" + columnDef.Replace("'", "''") + "'");
                         }
                     }
                     else

@@ -111,6 +111,15 @@ namespace WindowsFormsApplication.Tests
                 "COMMENT ON COLUMN public.orders.sent IS '已发'; \n\n" +
                 "COMMENT ON COLUMN public.orders.data IS '数据'; \n\n" +
                 "\n" +
+                "\n" +
+                "CREATE TABLE public.logs (\n" +
+                " msg text DEFAULT '',\n" +
+                "  CONSTRAINT logs_pkey PRIMARY KEY()\n" +
+                ")\n" +
+                "WITH(oids = false);\n\n" +
+                "COMMENT ON TABLE public.logs IS '日志表'; \n" +
+                "COMMENT ON COLUMN public.logs.msg IS '内容'; \n\n" +
+                "\n" +
                 "\n",
                 Run(Path.GetFullPath(file), "tables"));
         }
