@@ -178,7 +178,7 @@ namespace WindowsFormsApplication
                     {
                         if (columnDef != "")
                         {
-                            sbSql.Append(" DEFAULT " + columnDef??"");
+                            sbSql.Append(" DEFAULT " + columnDef);
                         }
                         else if (columnNull != "")
                         {
@@ -189,7 +189,7 @@ namespace WindowsFormsApplication
                     {
                         if (columnDef != "")
                         {
-                            sbSql.Append(" DEFAULT " + columnDef??"");
+                            sbSql.Append(" DEFAULT " + columnDef);
                         }
                         else
                         {
@@ -206,7 +206,7 @@ namespace WindowsFormsApplication
                         }
                         else if (columnDef != "")
                         {
-                            sbSql.Append(" DEFAULT " + columnDef??"");
+                            sbSql.Append(" DEFAULT " + columnDef);
                         }
                         else if (columnNull != "")
                         {
@@ -249,7 +249,7 @@ namespace WindowsFormsApplication
                     {
                         if (columnDef != "")
                         {
-                            sbSql.Append(" DEFAULT " + columnDef??"");
+                            sbSql.Append(" DEFAULT " + columnDef);
                         }
                     }
 
