@@ -337,7 +337,7 @@ namespace WindowsFormsApplication
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
