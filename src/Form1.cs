@@ -95,9 +95,8 @@ namespace WindowsFormsApplication
                         // Clearing both names lets the next named row open a new CREATE TABLE,
                         // even if it repeats the old name. The next table starts with no PK column.
                         tabhead = tabname = columnPri = "";
-                        // A row with another name is read again to open its table.
-                        if (tabrow != "") i--;
-                        continue;
+                        // A row with another name goes on to open its table.
+                        if (tabrow == "") continue;
                     }
 
                     tabname = tabrow;
